@@ -319,13 +319,13 @@ namespace Velrofen
             }
             if (cmdRequest.ToString().StartsWith(DATARECORD_PREFIX))
             {
-                // The trailing newline is not removed here; it ends up in the last value of the
-                // record.
-                return DataRecordStringToHashtable(cmdRequest.ToString().Substring(3));
+                // The reply's ending newline is trimmed so that it is not part of the last value;
+                // values arrive URL-encoded, so none ends in a bare newline of its own.
+                return DataRecordStringToHashtable(cmdRequest.ToString().Substring(3).TrimEnd('\n'));
             }
             if (cmdRequest.ToString().StartsWith(DATASET_PREFIX))
             {
-                return DataSetStringToArrayOfHashtables(cmdRequest.ToString().Substring(3));
+                return DataSetStringToArrayOfHashtables(cmdRequest.ToString().Substring(3).TrimEnd('\n'));
             }
             // Any other reply comes back as a plain string with surrounding whitespace removed, so
             // callers cast the Object result by the command they sent.

@@ -60,6 +60,32 @@ namespace Velrofen.Tests
             Assert.Equal("A=B", books[1, "Title"]);
             Assert.Equal("7.00 EUR", books[1, "Price"]);
             Assert.Equal("Tea for Two", books[2, "Title"]);
+            Assert.Equal("9.95 EUR", books[2, "Price"]);
+        }
+
+        [Fact]
+        public void RelayedRecordReplyGivesDecodedDataRecord()
+        {
+            // The stand-in never answers DR#, so a peer in the test sends one such reply.
+            TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            RemoteScrapingSession session = new RemoteScrapingSession("localhost", ((IPEndPoint)peer.LocalEndpoint).Port);
+            using (TcpClient client = peer.AcceptTcpClient())
+            {
+                System.Threading.Tasks.Task answer = System.Threading.Tasks.Task.Run(() =>
+                {
+                    System.IO.StreamReader reader = new System.IO.StreamReader(client.GetStream());
+                    Assert.Equal("SCRAPE#Any", reader.ReadLine());
+                    System.Byte[] reply = System.Text.Encoding.ASCII.GetBytes("DR#a=1&b=x%20y\n");
+                    client.GetStream().Write(reply, 0, reply.Length);
+                });
+                DataRecord record = (DataRecord)session.RelayCommand("SCRAPE#Any");
+                answer.Wait();
+
+                Assert.Equal("1", record["a"]);
+                Assert.Equal("x y", record["b"]);
+            }
+            peer.Stop();
         }
 
         [Fact]
