@@ -64,7 +64,7 @@ namespace Velrofen.Tests
         }
 
         [Fact]
-        public void RelayedRecordReplyGivesDecodedDataRecord()
+        public async System.Threading.Tasks.Task RelayedRecordReplyGivesDecodedDataRecord()
         {
             // The stand-in never answers DR#, so a peer in the test sends one such reply.
             TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
@@ -80,7 +80,7 @@ namespace Velrofen.Tests
                     client.GetStream().Write(reply, 0, reply.Length);
                 });
                 DataRecord record = (DataRecord)session.RelayCommand("SCRAPE#Any");
-                answer.Wait();
+                await answer;
 
                 Assert.Equal("1", record["a"]);
                 Assert.Equal("x y", record["b"]);
