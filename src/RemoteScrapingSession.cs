@@ -210,7 +210,16 @@ namespace Velrofen
                 {
                     endPoint = new IPEndPoint(ipAddress, port);
                     testSocket = new Socket(endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-                    testSocket.Connect(endPoint);
+                    try
+                    {
+                        testSocket.Connect(endPoint);
+                    }
+                    catch
+                    {
+                        // The failed socket is released before the error leaves this method.
+                        testSocket.Close();
+                        throw;
+                    }
                     if(testSocket.Connected)
                     {
                         socket = testSocket;
@@ -280,6 +289,9 @@ namespace Velrofen
             Byte[] sendBytes = enc.GetBytes(cmd + "\n");
             Byte[] tmpBytes = new Byte[this.bufferSize];
             StringBuilder cmdRequest = new StringBuilder(30000);
+            // The decoder keeps a character split across two receives until its last bytes arrive.
+            Decoder decoder = enc.GetDecoder();
+            Char[] tmpChars = new Char[enc.GetMaxCharCount(this.bufferSize)];
             // Bytes left over from an earlier reply would otherwise be read as the start of this
             // reply; only one buffer's worth is thrown away.
             if(this.socket.Available > 0)
@@ -301,7 +313,7 @@ namespace Velrofen
                     // reading tmpBytes[-1] in the loop test.
                     break;
                 }
-                cmdRequest.Append(enc.GetString(tmpBytes, 0, numBytes));
+                cmdRequest.Append(tmpChars, 0, decoder.GetChars(tmpBytes, 0, numBytes, tmpChars, 0));
             }  while (tmpBytes[numBytes-1] != 10);
 
             // Empty and very short replies, such as a bare newline, become null rather than an
