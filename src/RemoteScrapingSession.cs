@@ -196,8 +196,7 @@ namespace Velrofen
         /// </summary>
         private void SetupNetworkConnection(System.String host, System.Int32 port)
         {
-            IPHostEntry ipHostEntry = null;
-		    ipHostEntry = Dns.GetHostEntry(host);
+            IPHostEntry ipHostEntry = Dns.GetHostEntry(host);
 
             System.String addr;
             IPEndPoint endPoint;
@@ -393,7 +392,7 @@ namespace Velrofen
             {
                 // Compares the reply with "true" exactly, so different casing or a null reply
                 // gives false.
-                return ((bool)RelayCommand(CMD_SESSION_TIMEDOUT + COMMAND_DELIM).Equals("true"));
+                return RelayCommand(CMD_SESSION_TIMEDOUT + COMMAND_DELIM).Equals("true");
             }
         }
 
@@ -464,7 +463,7 @@ namespace Velrofen
 				if(keyValue.Length == 2)
 				{
 					// Names are used as they arrive, without URL decoding.
-					System.String name = (System.String)keyValue[0];
+					System.String name = keyValue[0];
 					System.String nameValue = System.Web.HttpUtility.UrlDecode(keyValue[1]);
 					// Hashtable.Add throws ArgumentException when the same name appears twice in
 					// one record.
