@@ -287,7 +287,7 @@ namespace Velrofen
             // byte of value 10.
             Byte[] sendBytes = enc.GetBytes(cmd + "\n");
             Byte[] tmpBytes = new Byte[this.bufferSize];
-            StringBuilder cmdRequest = new StringBuilder(30000);
+            StringBuilder cmdResponse = new StringBuilder(30000);
             // The decoder keeps a character split across two receives until its last bytes arrive.
             Decoder decoder = enc.GetDecoder();
             Char[] tmpChars = new Char[enc.GetMaxCharCount(this.bufferSize)];
@@ -312,35 +312,35 @@ namespace Velrofen
                     // reading tmpBytes[-1] in the loop test.
                     break;
                 }
-                cmdRequest.Append(tmpChars, 0, decoder.GetChars(tmpBytes, 0, numBytes, tmpChars, 0));
+                cmdResponse.Append(tmpChars, 0, decoder.GetChars(tmpBytes, 0, numBytes, tmpChars, 0));
             }  while (tmpBytes[numBytes-1] != 10);
 
             // Empty and very short replies, such as a bare newline, become null rather than an
             // empty string.
-            if(cmdRequest.Length < 3)
+            if(cmdResponse.Length < 3)
             {
                 return null;
             }
-            if(cmdRequest.ToString().StartsWith(ERROR_PREFIX))
+            if(cmdResponse.ToString().StartsWith(ERROR_PREFIX))
             {
                 // Replace removes every occurrence of the prefix, not just the leading one, so an
                 // error text containing "ER#" loses it too.
-                System.String errorMsg = cmdRequest.ToString().Replace(ERROR_PREFIX, "").Replace("\n\n", "\n");
+                System.String errorMsg = cmdResponse.ToString().Replace(ERROR_PREFIX, "").Replace("\n\n", "\n");
                 throw new RemoteScrapingSessionException(errorMsg);
             }
-            if (cmdRequest.ToString().StartsWith(DATARECORD_PREFIX))
+            if (cmdResponse.ToString().StartsWith(DATARECORD_PREFIX))
             {
                 // The reply's ending newline is trimmed so that it is not part of the last value;
                 // values arrive URL-encoded, so none ends in a bare newline of its own.
-                return DataRecordStringToHashtable(cmdRequest.ToString().Substring(3).TrimEnd('\n'));
+                return DataRecordStringToHashtable(cmdResponse.ToString().Substring(3).TrimEnd('\n'));
             }
-            if (cmdRequest.ToString().StartsWith(DATASET_PREFIX))
+            if (cmdResponse.ToString().StartsWith(DATASET_PREFIX))
             {
-                return DataSetStringToArrayOfHashtables(cmdRequest.ToString().Substring(3).TrimEnd('\n'));
+                return DataSetStringToArrayOfHashtables(cmdResponse.ToString().Substring(3).TrimEnd('\n'));
             }
             // Any other reply comes back as a plain string with surrounding whitespace removed, so
             // callers cast the Object result by the command they sent.
-            return cmdRequest.ToString().Trim();
+            return cmdResponse.ToString().Trim();
         }
 
         /// <summary>
