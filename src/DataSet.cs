@@ -5,7 +5,7 @@ using System.Collections;
 namespace Velrofen
 {
 	/// <summary>
-	/// A collection of <code>ExtractedData</code> objects.<p />
+	/// A collection of <code>DataRecord</code> objects.<p />
     /// 
     /// <code>DataSet</code> objects serve as containers for data that was extracted during a
     /// call to a scraping session on a screen-scraper server.
@@ -15,11 +15,11 @@ namespace Velrofen
     ///
     /// <code>DataSet</code> objects make it easy to process any data that may have been
     /// extracted during execution of a scraping session. To step through all elements of
-    /// a <code>DataSet</code>, its <code>numExtractedDatas()</code> method should be
+    /// a <code>DataSet</code>, its <code>NumDataRecords</code> property should be
     /// passed to a for-loop to determine how many iterations the for-loop should execute.
-    /// In each iteration of the for-loop, its <code>getterDataRecord(int x)</code> method
-    /// can be used to get a reference to an <code>ExtractedData</code> object.
-    /// This <code>ExtractedData</code> object can be used to retrieve individual pieces
+    /// In each iteration of the for-loop, its <code>this[System.Int32]</code> indexer
+    /// can be used to get a reference to a <code>DataRecord</code> object.
+    /// This <code>DataRecord</code> object can be used to retrieve individual pieces
     /// of data that were extracted using the <code>get(String)</code> method and the identifier
     /// of the extracted information that is to be retrieved.<p />
     /// 
@@ -90,7 +90,7 @@ namespace Velrofen
 		/// index of the desired element.
 		/// </summary>
 		/// <param name="dataRecordNumber">The number of the DataRecord to retrieve; the first 
-		/// ExtractedData is 0.</param>
+		/// DataRecord is 0.</param>
 		/// <returns>A DataRecord</returns>
 		public DataRecord this[System.Int32 dataRecordNumber]
 		{
