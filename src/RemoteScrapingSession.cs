@@ -53,10 +53,10 @@ namespace Velrofen
     ///         (Velrofen.DataSet)marketWatch.RelayCommand("SCRAPE#Stockquote.Ticker#ETOYQ");<br />
     ///     for(System.Int32 i=0; i&lt;etoysStockPrice.NumDataRecords; ++i)<br />
     ///     {<br />
-    ///         System.String currentPrice = etoysStockQuote[i, "CurrentPrice"];<br />
-    ///         System.String lastTrade = etoysStockQuote[i, "LastTrade"];<br />
-    ///         System.Console.AppendText("The current price of Etoys stock is " + currentPrice + "<br />");<br />
-    ///         System.Console.AppendText("The last trade of Etoys stock occurred at " + lastTrade + "<br />");<br />
+    ///         System.String currentPrice = etoysStockPrice[i, "CurrentPrice"];<br />
+    ///         System.String lastTrade = etoysStockPrice[i, "LastTrade"];<br />
+    ///         System.Console.WriteLine("The current price of Etoys stock is " + currentPrice);<br />
+    ///         System.Console.WriteLine("The last trade of Etoys stock occurred at " + lastTrade);<br />
     ///         marketWatch.Disconnect();<br />
     ///     }<br />
     /// </code>
@@ -237,7 +237,7 @@ namespace Velrofen
 
         /// <summary>
         /// Sets the character set to use for communicating with the screen-scraper server.
-        /// By default it is ASCII, but can be set to any character set that is available to the servin' 
+        /// By default it is ASCII, but can be set to any character set that is available to the serving 
         /// operating system.
         /// </summary>
         /// <param name="charSet">The name of the character set to use for encoding</param>
